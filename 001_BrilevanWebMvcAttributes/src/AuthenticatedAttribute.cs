@@ -132,7 +132,7 @@ namespace Brilevan.Web.Mvc.Attributes
 								{ "controller", MvcApplication.DefaultLogOnView.ControllerName }, 
 								{ "action", MvcApplication.DefaultLogOnView.ActionName + 
 									(
-										!redirectUrl.Equals(filterContext.HttpContext.Request.ApplicationPath, StringComparison.CurrentCultureIgnoreCase) ? "/returnUrl/" + redirectUrl : ""
+										!redirectUrl.Equals(filterContext.HttpContext.Request.ApplicationPath.TrimEnd('/'), StringComparison.CurrentCultureIgnoreCase) ? "/returnUrl/" + redirectUrl : ""
 									)
 								} 
 						});

@@ -59,8 +59,8 @@ namespace Brilevan.Web.Mvc.Attributes
             {
                 //parameters
                 string url = filterContext.HttpContext.Request.RawUrl;
-                // Trailing slash is dropped and case folded so a request for the application root
-                // compares equal to ApplicationPath and gets no returnUrl.
+                // Trailing slash is dropped, here and from ApplicationPath, and case folded so a
+                // request for the application root compares equal to it and gets no returnUrl.
                 if (url.EndsWith("/")) url = url.Substring(0, url.Length - 1);
                 url = url.ToUpper();
 
@@ -68,7 +68,7 @@ namespace Brilevan.Web.Mvc.Attributes
                 filterContext.Result = new RedirectToRouteResult(new RouteValueDictionary {
                     { "controller", MvcApplication.DefaultLogOnView.ControllerName },
                     { "action", MvcApplication.DefaultLogOnView.ActionName +
-                        (url == filterContext.HttpContext.Request.ApplicationPath.ToUpper()
+                        (url == filterContext.HttpContext.Request.ApplicationPath.TrimEnd('/').ToUpper()
                             ? ""
                             : "/returnUrl/" + url) }
                 });

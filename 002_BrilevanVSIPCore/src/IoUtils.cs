@@ -110,8 +110,8 @@ namespace Brilevan.VSIP.Core
         {
             // currentDirectory is treated as a file path, so its own directory is the base.
             string baseDirectory = Path.GetDirectoryName(currentDirectory);
-            string[] currentPath = baseDirectory.Split('\\');
-            string[] filepath = filePath.Split('\\');
+            string[] currentPath = baseDirectory.Split(Path.DirectorySeparatorChar);
+            string[] filepath = filePath.Split(Path.DirectorySeparatorChar);
             string relativePath = "";
             if (currentPath.Length > 0 && filepath.Length > 0)
             {

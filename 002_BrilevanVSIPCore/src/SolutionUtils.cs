@@ -247,7 +247,7 @@ namespace Brilevan.VSIP.Core
                 // The child folder is deleted before its parent is checked, so a parent emptied by
                 // that deletion is removed too. The loop stops at the first folder that is
                 // missing, not empty, or not a physical folder.
-                if ((pi = p.FindItem(di.FullName + "\\")) != null
+                if ((pi = p.FindItem(di.FullName + Path.DirectorySeparatorChar)) != null
                     && pi.ProjectItems.Count == 0
                     && pi.Kind == EnvDTE.Constants.vsProjectItemKindPhysicalFolder)
                 {

@@ -1,6 +1,5 @@
 using EnvDTE;
 using EnvDTE80;
-using Brilevan.Core.Extensions;
 using Brilevan.Core.Helpers;
 using Brilevan.VSIP.Core;
 using Brilevan.VSIP.Core.Interfaces;
@@ -96,6 +95,20 @@ namespace Brilevan.VSIP.MainPackage
             {
                 Trace.WriteLine("Cannot find any Visual Studio Shell service.");
             }
+        }
+
+        /// <summary>
+        /// Takes the event objects from the automation object and keeps them (see IPackage).
+        /// </summary>
+        private void PrepareEvents()
+        {
+            Event = (Events2)VsShell.Events;
+            BuildEvents = Event.BuildEvents;
+            SolutionEvents = Event.SolutionEvents;
+            MiscFilesEvents = Event.MiscFilesEvents;
+            ProjectItemsEvents = Event.ProjectItemsEvents;
+            SolutionItemsEvents = Event.SolutionItemsEvents;
+            SolutionEvents.BeforeClosing += SolutionEvents_BeforeClosing;
         }
 
         /// <summary>

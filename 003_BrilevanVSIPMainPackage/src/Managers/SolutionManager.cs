@@ -1,8 +1,6 @@
 using EnvDTE;
-using Brilevan.Core.Extensions;
 using Brilevan.Core.Helpers;
 using Brilevan.VSIP.Core;
-using Brilevan.VSIP.Core.Extensions;
 using Brilevan.VSIP.Core.Interfaces;
 
 namespace Brilevan.VSIP.MainPackage.Managers

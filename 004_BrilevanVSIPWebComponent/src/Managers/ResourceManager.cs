@@ -36,6 +36,17 @@ namespace Brilevan.VSIP.WebComponent.Managers {
             set { _docEvents = value; }
         }
 
+        public ResourceManager(IPackage package, PackageConfig config) {
+            Package = package;
+            Config = config;
+            DocEvents = Package.Event.DocumentEvents;
+            DocEvents.DocumentOpened += DocEventsDocumentOpened;
+            DocEvents.DocumentSaved += ResourceManager_DocumentSaved;
+            Package.ProjectItemsEvents.ItemAdded += ProjectItemsEvents_ItemAdded;
+            Package.ProjectItemsEvents.ItemRenamed += ProjectItemsEvents_ItemRenamed;
+            Package.ProjectItemsEvents.ItemRemoved += ProjectItemsEvents_ItemRemoved;
+        }
+
         /// <summary>
         /// Opening a view-project .resx clears its CustomTool, so no designer class is generated
         /// next to this add-in's own class.
@@ -92,7 +103,7 @@ namespace Brilevan.VSIP.WebComponent.Managers {
                     var newPath = projectItem.get_FileNames(0);
                     var parentPath = Path.GetDirectoryName(newPath);
                     // delete old .cs file 
-                    DeleteGeneratedResourceFile(SolutionUtils.GetProjectDirectory(projectItem), Path.GetDirectoryName(newPath) + "\\" + oldName);
+                    DeleteGeneratedResourceFile(SolutionUtils.GetProjectDirectory(projectItem), Path.GetDirectoryName(newPath) + Path.DirectorySeparatorChar + oldName);
                     GenerateResourceFile(Path.GetDirectoryName(projectItem.ContainingProject.FullName), newPath, true);
                     foreach (ProjectItem pi in projectItem.ProjectItems) {
                         var oldFilePath = pi.get_FileNames(0);
@@ -100,8 +111,8 @@ namespace Brilevan.VSIP.WebComponent.Managers {
                         // "Old.fr.resx" becomes "New.fr.resx" when "Old.resx" is renamed to
                         // "New.resx".
                         var newFilePath = pi.get_FileNames(0)
-                                              .Replace(parentPath + "\\" + oldName.Substring(0, oldName.IndexOf('.')) + ".",
-                                                       parentPath + "\\" + projectItem.Name.Substring(0, projectItem.Name.IndexOf('.')) + ".");
+                                              .Replace(parentPath + Path.DirectorySeparatorChar + oldName.Substring(0, oldName.IndexOf('.')) + ".",
+                                                       parentPath + Path.DirectorySeparatorChar + projectItem.Name.Substring(0, projectItem.Name.IndexOf('.')) + ".");
                         // The copy has to exist before the old child item is deleted, so the file
                         // content is never lost.
                         File.Copy(oldFilePath, newFilePath);
@@ -209,10 +220,10 @@ namespace Brilevan.VSIP.WebComponent.Managers {
             StringHelper.Add(sb, "    }");
             StringHelper.Add(sb, "}");
 
-            var generatedResourceFolder = Path.GetDirectoryName(Package.VsShell.Solution.FullName) + "\\" + Config.GlobalProjNamespace + "\\" +
-                                          resourceLocation.Substring(2).Replace("/", "\\");
+            var generatedResourceFolder = Path.GetDirectoryName(Package.VsShell.Solution.FullName) + Path.DirectorySeparatorChar + Config.GlobalProjNamespace + Path.DirectorySeparatorChar +
+                                          resourceLocation.Substring(2).Replace('/', Path.DirectorySeparatorChar);
 
-            var codePath = generatedResourceFolder + "\\" + IoUtils.GetFileName(fileInfo) + (isResourceOfView ? "View" : "") + ".cs";
+            var codePath = generatedResourceFolder + Path.DirectorySeparatorChar + IoUtils.GetFileName(fileInfo) + (isResourceOfView ? "View" : "") + ".cs";
 
             // The file is written to disk before it is added to the project, because AddFromFile
             // needs an existing file.
@@ -264,7 +275,7 @@ namespace Brilevan.VSIP.WebComponent.Managers {
                 //looping from parent namespace to the current namespace.
 
                 //full path to JS file
-                var jsFileInfo = new System.IO.FileInfo(IOUtils.GetFullPath(projectPath, string.Format(@"{0}\{1}.js", vsDocRootFolder, parentJsFile)));
+                var jsFileInfo = new System.IO.FileInfo(IOUtils.GetFullPath(projectPath, string.Format("{0}" + Path.DirectorySeparatorChar + "{1}.js", vsDocRootFolder, parentJsFile)));
                 if (!jsFileInfo.Exists) { // for example: namespace {Myroot.folder1.folder2} {Page} -> generate Myroot.js, Myroot.folder1.js, Myroot.folder1.folder2.js
                     sb = new StringBuilder();
 
@@ -299,7 +310,7 @@ namespace Brilevan.VSIP.WebComponent.Managers {
             // qualified one.
             StringHelper.Add(sb, "var {1} = {0}.{1};", parentJsFile/* = current namespace */, resourceName);
 
-            var docPath = string.Format(@"{0}\{1}.{2}.js", vsDocRootFolder, parentJsFile/* = current namespace */, resourceName);
+            var docPath = string.Format("{0}" + Path.DirectorySeparatorChar + "{1}.{2}.js", vsDocRootFolder, parentJsFile/* = current namespace */, resourceName);
             IoUtils.WriteFileContent(docPath, sb.ToString());
             generatedJsPaths.Add(docPath);
 
@@ -456,13 +467,13 @@ namespace Brilevan.VSIP.WebComponent.Managers {
             var logicalPath = IoUtils.GetLogicalPath(projectPath, sourcecodePath);
             var resourceLocation = logicalPath.Substring(0, logicalPath.LastIndexOf("/"));
 
-            var generatedResourceFolder = Path.GetDirectoryName(Package.VsShell.Solution.FullName) + "\\" + Config.GlobalProjNamespace + "\\" +
-                                          resourceLocation.Substring(2).Replace("/", "\\");
+            var generatedResourceFolder = Path.GetDirectoryName(Package.VsShell.Solution.FullName) + Path.DirectorySeparatorChar + Config.GlobalProjNamespace + Path.DirectorySeparatorChar +
+                                          resourceLocation.Substring(2).Replace('/', Path.DirectorySeparatorChar);
 
             var resxFileName = Path.GetFileName(sourcecodePath);
             // The "View" suffix is always added, so only classes generated for view resources are
             // found here.
-            return generatedResourceFolder + "\\" + resxFileName.Substring(0, resxFileName.IndexOf('.')) + "View.cs";
+            return generatedResourceFolder + Path.DirectorySeparatorChar + resxFileName.Substring(0, resxFileName.IndexOf('.')) + "View.cs";
         }
 
         /// <summary>
@@ -484,8 +495,8 @@ namespace Brilevan.VSIP.WebComponent.Managers {
             // For example, "...\Views\Home\Index.aspx" under the view folder gives the namespaces
             // "Home" and "Index". These produce Views.js, Views.Home.js and
             // Views.Home.IndexView.js.
-            var viewPagePathWithoutExt = Path.GetDirectoryName(viewPagePath) + "\\" + Path.GetFileNameWithoutExtension(viewPagePath);
-            var viewPageNamespaces = viewPagePathWithoutExt.Replace(viewFolder + "\\", "").Split('\\');
+            var viewPagePathWithoutExt = Path.GetDirectoryName(viewPagePath) + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(viewPagePath);
+            var viewPageNamespaces = viewPagePathWithoutExt.Replace(viewFolder + Path.DirectorySeparatorChar, "").Split(Path.DirectorySeparatorChar);
 
             var updatedVsDocsRef = new List<string> { IOUtils.GetFullPath(moduleProjectPath, Config.JsResourceVsDocPath + "/Views.js") };
             var curVsDoc = "Views";
@@ -519,7 +530,7 @@ namespace Brilevan.VSIP.WebComponent.Managers {
             var matched = (from Match m in allScripts
                            select new { m, scriptPath = IOUtils.GetFullPath(Path.GetDirectoryName(viewPage), m.Groups[2].Value) }
                            into m
-                           where m.scriptPath.StartsWith(resourcePath + "\\") && !generatedScript.Contains(m.m.Groups[2].Value)
+                           where m.scriptPath.StartsWith(resourcePath + Path.DirectorySeparatorChar) && !generatedScript.Contains(m.m.Groups[2].Value)
                            select m).ToList();
 
             foreach (var t in from script in matched
