@@ -259,7 +259,7 @@ namespace Brilevan.Tests
         }
 
         [Fact]
-        public void AResourceWithoutAPage_GetsAClassWithoutTheViewSuffix_AndNoImport()
+        public void AResourceWithoutAPage_GetsAClassWithoutTheViewSuffix_AndNoImport_AndRemovingItDeletesThatClass()
         {
             using (var sample = new Sample())
             {
@@ -267,6 +267,9 @@ namespace Brilevan.Tests
                 sample.Do(h => h.Add("Shop.Views/Views/Home/Labels.resx"));
                 Assert.Contains("public class Labels", sample.Read("Shop.Globalization/Views/Home/Labels.cs"));
                 Assert.DoesNotContain(PackageJobTests.Import, sample.Read(PackageJobTests.Page));
+
+                sample.Do(h => h.Remove("Shop.Views/Views/Home/Labels.resx"));
+                Assert.False(sample.Exists("Shop.Globalization/Views/Home/Labels.cs"));
             }
         }
     }

@@ -394,6 +394,9 @@ namespace Brilevan.VSIP.WebComponent.Managers {
         private void RemoveReferenceInViewPage(string resourcePath, string resourceNamespace) {
             var viewPage = GetViewPage(resourcePath);
 
+            if (viewPage == null)
+                return;
+
             // These are relative paths computed from the page, ordered from the root namespace
             // file down to the page's own stub.
             var jsPaths = GetRequiredJsPath(viewPage);
@@ -471,9 +474,8 @@ namespace Brilevan.VSIP.WebComponent.Managers {
                                           resourceLocation.Substring(2).Replace('/', Path.DirectorySeparatorChar);
 
             var resxFileName = Path.GetFileName(sourcecodePath);
-            // The "View" suffix is always added, so only classes generated for view resources are
-            // found here.
-            return generatedResourceFolder + Path.DirectorySeparatorChar + resxFileName.Substring(0, resxFileName.IndexOf('.')) + "View.cs";
+            // The "View" suffix is added as GenerateResourceFile adds it: where a page sits beside.
+            return generatedResourceFolder + Path.DirectorySeparatorChar + resxFileName.Substring(0, resxFileName.IndexOf('.')) + (IsResourceOfView(new FileInfo(sourcecodePath)) ? "View" : "") + ".cs";
         }
 
         /// <summary>
