@@ -65,8 +65,6 @@ namespace MvcAttributes
         public override string Path { get { return _path; } }
         public override string RawUrl { get { return _path; } }
         public override string ApplicationPath { get { return "/"; } }
-        public override string AppRelativeCurrentExecutionFilePath { get { return "~" + _path; } }
-        public override string PathInfo { get { return ""; } }
     }
 
     public class FakeResponse : HttpResponseBase
