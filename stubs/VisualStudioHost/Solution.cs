@@ -244,12 +244,11 @@ namespace VisualStudioHost
         /// <summary>Removes the item from the project and deletes its file.</summary>
         public void Delete()
         {
-            Parent.List.Remove(this);
             if (_isFolder)
                 System.IO.Directory.Delete(FilePath, true);
             else
                 File.Delete(FilePath);
-            _project.Host.HostEvents.Items.RaiseRemoved(Com);
+            Remove();
         }
 
         /// <summary>Removes the item from the project only.</summary>

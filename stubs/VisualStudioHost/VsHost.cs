@@ -16,7 +16,7 @@ namespace VisualStudioHost
     public class VsHost : Stub<DTE2>, IServiceProvider
     {
         private readonly HostSolution _solution;
-        private readonly HostEvents _events = new HostEvents();
+        internal readonly HostEvents HostEvents = new HostEvents();
 
         public VsHost(string solutionPath)
         {
@@ -25,9 +25,7 @@ namespace VisualStudioHost
 
         public Solution Solution { get { return _solution.Com; } }
 
-        public Events Events { get { return _events.Com; } }
-
-        internal HostEvents HostEvents { get { return _events; } }
+        public Events Events { get { return HostEvents.Com; } }
 
         public object GetService(Type serviceType)
         {
@@ -53,12 +51,12 @@ namespace VisualStudioHost
 
         public void Open(string path)
         {
-            _events.Documents.RaiseOpened(new HostDocument(Find(path)).Com);
+            HostEvents.Documents.RaiseOpened(new HostDocument(Find(path)).Com);
         }
 
         public void Save(string path)
         {
-            _events.Documents.RaiseSaved(new HostDocument(Find(path)).Com);
+            HostEvents.Documents.RaiseSaved(new HostDocument(Find(path)).Com);
         }
 
         /// <summary>Adds a file already on disk to the project whose folder holds it.</summary>
@@ -80,7 +78,7 @@ namespace VisualStudioHost
             var newPath = Path.Combine(Path.GetDirectoryName(item.FilePath), newName);
             File.Move(item.FilePath, newPath);
             item.FilePath = newPath;
-            _events.Items.RaiseRenamed(item.Com, oldName);
+            HostEvents.Items.RaiseRenamed(item.Com, oldName);
         }
 
         public void Remove(string path)
