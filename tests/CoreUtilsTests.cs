@@ -86,6 +86,13 @@ namespace Brilevan.Tests
 
             IoUtils.WriteFileContent(file, "second");
             Assert.Equal("second", File.ReadAllText(file));
+
+            // Longer than the writer's buffer, in more bytes than characters, then shorter again.
+            var text = string.Concat(Enumerable.Repeat("Élève numéro — café\r\n", 200));
+            IoUtils.WriteFileContent(file, text);
+            Assert.Equal(text, File.ReadAllText(file));
+            IoUtils.WriteFileContent(file, "third");
+            Assert.Equal("third", File.ReadAllText(file));
         }
 
         [Fact]

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web;
 using System.Web.Mvc;
 using Brilevan.Web.Mvc;
 using Brilevan.Web.Mvc.Attributes;
@@ -43,8 +46,8 @@ namespace Brilevan.Tests
             Assert.Null(Run(filter, "/Products/Edit/7", "ann", typeof(ProductsController), "Edit").Result);
             Assert.Null(Run(filter, "/Account/LogOn", null, typeof(AccountController), "LogOn").Result);
             Assert.Null(Run(filter, "/Account/LogOn/x", null, typeof(AccountController), "LogOn").Result);
-            Assert.Equal("LogOn/returnUrl//ACCOUNT/LOGONX", RedirectAction(Run(filter, "/Account/LogOnX", null, typeof(AccountController), "LogOn")));
-            Assert.Equal("LogOn/returnUrl//PRODUCTS/EDIT/7", RedirectAction(Run(filter, "/Products/Edit/7/", null, typeof(ProductsController), "Edit")));
+            Assert.Equal("LogOn/returnUrl//Account/LogOnX", RedirectAction(Run(filter, "/Account/LogOnX", null, typeof(AccountController), "LogOn")));
+            Assert.Equal("LogOn/returnUrl//Products/Edit/7", RedirectAction(Run(filter, "/Products/Edit/7/", null, typeof(ProductsController), "Edit")));
         }
 
         [Fact]
@@ -69,7 +72,36 @@ namespace Brilevan.Tests
             Assert.Null(Run(new AuthenticatedAttribute(), "/Products/Edit/7", "ann", typeof(ProductsController), "Edit").Result);
             Assert.Null(Run(new ManagerOnlyAttribute(), "/Home/Index", "ann", typeof(HomeController), "Index").Result);
             Assert.Throws<UnauthorizedAccessException>(() => Run(new ManagerOnlyAttribute(), "/Products/Edit/7", "ann", typeof(ProductsController), "Edit"));
-            Assert.Equal("LogOn/returnUrl//PRODUCTS/EDIT/7", RedirectAction(Run(new AuthenticatedAttribute(), "/Products/Edit/7", null, typeof(ProductsController), "Edit")));
+            Assert.Equal("LogOn/returnUrl//Products/Edit/7", RedirectAction(Run(new AuthenticatedAttribute(), "/Products/Edit/7", null, typeof(ProductsController), "Edit")));
+        }
+
+        /// <summary>Waits in IsValidUser until told to go on, then decides on the role's permissions.</summary>
+        private class PausingAttribute : AuthenticatedAttribute
+        {
+            public readonly ManualResetEventSlim Paused = new ManualResetEventSlim();
+            public readonly ManualResetEventSlim GoOn = new ManualResetEventSlim();
+            public Guid Role;
+
+            protected override bool IsValidUser(HttpContextBase httpContext)
+            {
+                Paused.Set();
+                GoOn.Wait();
+                return IsAuthorizedRole(Role);
+            }
+        }
+
+        [Fact]
+        public void Authenticated_SharedByTwoRequestsAtOnce_DecidesEachOnItsOwnAction()
+        {
+            var clerk = Guid.NewGuid();
+            AuthenticatedAttribute.Permission = new List<Permission> { new Permission { RoleId = clerk, GroupName = "Home", ActionName = "*", IsGrant = true } };
+            var filter = new PausingAttribute { Role = clerk };
+            var edit = Task.Run(() => Run(filter, "/Products/Edit/7", "ann", typeof(ProductsController), "Edit"));
+            filter.Paused.Wait();
+            // MVC hands the same filter to a second request while the first is deciding.
+            Assert.Null(Run(filter, "/Home/Index", "ann", typeof(HomeController), "Index").Result);
+            filter.GoOn.Set();
+            Assert.Throws<UnauthorizedAccessException>(() => edit.GetAwaiter().GetResult());
         }
 
         [Fact]

@@ -13,8 +13,8 @@ namespace Brilevan.Tests
 {
     /// <summary>
     /// A small solution in a temporary folder, open in the stand-in host with CorePackage loaded:
-    /// Shop.Globalization with the four references, Shop.Views referencing it, and
-    /// Views/Home/Index.aspx with its master page and Index.resx of two entries.
+    /// Shop.Globalization with the four references, Shop.Views referencing it, Shop.Legacy
+    /// unloaded, and Views/Home/Index.aspx with its master page and Index.resx of three entries.
     /// </summary>
     public sealed class Sample : IDisposable
     {
@@ -24,7 +24,8 @@ namespace Brilevan.Tests
             + "    <script src=\"../../Scripts/VsDoc/Views.Home.IndexView.js\" type=\"text/javascript\"></script>\r\n"
             + "<% } %>\r\n";
 
-        public const string Resx = "<root><data name=\"Title\"><value>Home</value></data><data name=\"Welcome\"><value>Hi</value></data></root>";
+        public const string Resx = "<root><data name=\"Title\"><value>Home</value></data><data name=\"Welcome\"><value>Hi</value></data>"
+            + "<data name=\"Button.Text\"><value>Go</value></data></root>";
 
         public readonly string Dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         public readonly VsHost Host;
@@ -34,6 +35,7 @@ namespace Brilevan.Tests
             Write("Shop.Globalization/Shop.Globalization.csproj", "<Project><ItemGroup>"
                 + string.Concat(globalReferences.Split(';').Select(r => "<Reference Include=\"" + r + ", Version=1.0\" />"))
                 + "</ItemGroup></Project>");
+            Write("Shop.Legacy/Shop.Legacy.csproj", "not loaded");
             Write("Shop.Views/Shop.Views.csproj", "<Project><ItemGroup><ProjectReference Include=\"..\\Shop.Globalization\\Shop.Globalization.csproj\" /></ItemGroup></Project>");
             Write("Shop.Views/Views/Shared/Site.Master", "<%@ Master Language=\"C#\" %>\r\n<html><head runat=\"server\"><title>Shop</title>"
                 + "<asp:ContentPlaceHolder ID=\"HeadContent\" runat=\"server\" /></head><body></body></html>");
@@ -118,6 +120,9 @@ namespace Brilevan.Tests
                 Assert.Contains("namespace Shop.Globalization.Views.Home", code);
                 Assert.Contains("public class IndexView", code);
                 Assert.Contains("return resource.GetString(\"Welcome\");", code);
+                Assert.Contains("public static string Button_Text", code);
+                Assert.Contains("return resource.GetString(\"Button.Text\");", code);
+                Assert.Contains("\"Button.Text\": \"\"", sample.Read("Shop.Views/Scripts/VsDoc/Views.Home.IndexView.js"));
                 Assert.Contains("Views/Home/IndexView.cs", sample.Items("Shop.Globalization"));
                 Assert.Contains("window.Views.Home.IndexView = Views.Home.IndexView", sample.Read("Shop.Views/Scripts/VsDoc/Views.Home.IndexView.js"));
                 foreach (var stub in new[] { "Views.js", "Views.Home.js", "Views.Home.IndexView.js" })
@@ -153,6 +158,8 @@ namespace Brilevan.Tests
                 sample.Do(h => h.Save("Shop.Views/Views/Home/Index.resx"));
                 sample.Write("Shop.Views/Views/Home/Index.fr.resx", Sample.Resx);
                 sample.Do(h => h.Add("Shop.Views/Views/Home/Index.fr.resx"));
+                sample.Write("Shop.Views/Views/Home/Index.de.resx", Sample.Resx);
+                sample.Do(h => h.Add("Shop.Views/Views/Home/Index.de.resx"));
                 sample.Write("Shop.Views/Views/Home/Main.aspx", "<%@ Page Language=\"C#\" %>");
 
                 sample.Do(h => h.Rename("Shop.Views/Views/Home/Index.resx", "Main.resx"));
@@ -161,7 +168,9 @@ namespace Brilevan.Tests
                 Assert.Contains("Views/Home/MainView.cs", sample.Items("Shop.Globalization"));
                 Assert.DoesNotContain("Views/Home/IndexView.cs", sample.Items("Shop.Globalization"));
                 Assert.Contains("Views/Home/Main.resx/Main.fr.resx", sample.Items("Shop.Views"));
+                Assert.Contains("Views/Home/Main.resx/Main.de.resx", sample.Items("Shop.Views"));
                 Assert.False(sample.Exists("Shop.Views/Views/Home/Index.fr.resx"));
+                Assert.False(sample.Exists("Shop.Views/Views/Home/Index.de.resx"));
                 // The old page loses its import and, with all its tags gone, the whole block.
                 var page = sample.Read(Page);
                 Assert.DoesNotContain(Import, page);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
@@ -15,11 +16,12 @@ namespace Brilevan.Web.Mvc.Attributes
 			this.Order = int.MaxValue;
 		}
 
-		private AuthorizationContext _filterContext;
+		// MVC shares one filter instance among all requests: each thread keeps its own request's values.
+		private readonly ThreadLocal<AuthorizationContext> _filterContext = new ThreadLocal<AuthorizationContext>();
 		protected AuthorizationContext FilterContext
 		{
-			get { return _filterContext; }
-			set { _filterContext = value; }
+			get { return _filterContext.Value; }
+			set { _filterContext.Value = value; }
 		}
 
 		private static List<Permission> _permission;
@@ -29,18 +31,18 @@ namespace Brilevan.Web.Mvc.Attributes
 			set { _permission = value; }
 		}
 
-		private string _controller;
+		private readonly ThreadLocal<string> _controller = new ThreadLocal<string>();
 		public string ControllerName
 		{
-			get { return _controller; }
-			set { _controller = value; }
+			get { return _controller.Value; }
+			set { _controller.Value = value; }
 		}
 
-		private string _action;
+		private readonly ThreadLocal<string> _action = new ThreadLocal<string>();
 		public string ActionName
 		{
-			get { return _action; }
-			set { _action = value; }
+			get { return _action.Value; }
+			set { _action.Value = value; }
 		}
 
 		public override void OnAuthorization(AuthorizationContext filterContext)
@@ -122,8 +124,6 @@ namespace Brilevan.Web.Mvc.Attributes
 
 				if (redirectUrl.EndsWith("/"))
 					redirectUrl = redirectUrl.Substring(0, redirectUrl.Length - 1);
-
-				redirectUrl = redirectUrl.ToUpper();
 
 				filterContext.Result =
 					new RedirectToRouteResult(

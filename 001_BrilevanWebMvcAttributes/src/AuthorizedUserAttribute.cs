@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
@@ -10,7 +11,14 @@ namespace Brilevan.Web.Mvc.Attributes
         /// <summary>
         /// Filter Context of this authorization
         /// </summary>
-        protected AuthorizationContext FilterContext { get; set; }
+        protected AuthorizationContext FilterContext
+        {
+            // MVC shares one filter instance among all requests: each thread keeps its own context.
+            get { return _filterContext.Value; }
+            set { _filterContext.Value = value; }
+        }
+
+        private readonly ThreadLocal<AuthorizationContext> _filterContext = new ThreadLocal<AuthorizationContext>();
 
         public AuthorizedUserAttribute()
         {
@@ -59,16 +67,15 @@ namespace Brilevan.Web.Mvc.Attributes
             {
                 //parameters
                 string url = filterContext.HttpContext.Request.RawUrl;
-                // Trailing slash is dropped, here and from ApplicationPath, and case folded so a
-                // request for the application root compares equal to it and gets no returnUrl.
+                // Trailing slash is dropped, here and from ApplicationPath, and both are compared
+                // case folded so a request for the application root gets no returnUrl.
                 if (url.EndsWith("/")) url = url.Substring(0, url.Length - 1);
-                url = url.ToUpper();
 
                 //redirect alla generica login page
                 filterContext.Result = new RedirectToRouteResult(new RouteValueDictionary {
                     { "controller", MvcApplication.DefaultLogOnView.ControllerName },
                     { "action", MvcApplication.DefaultLogOnView.ActionName +
-                        (url == filterContext.HttpContext.Request.ApplicationPath.TrimEnd('/').ToUpper()
+                        (url.ToUpper() == filterContext.HttpContext.Request.ApplicationPath.TrimEnd('/').ToUpper()
                             ? ""
                             : "/returnUrl/" + url) }
                 });

@@ -59,8 +59,9 @@ namespace Brilevan.VSIP.Core
                     Encoding.UTF8))
                 {
                     sw.Write(fileContent);
-                    sw.BaseStream.SetLength(fileContent.Length);
+                    // Cuts off what is left of a longer old file, after the last byte written.
                     sw.Flush();
+                    sw.BaseStream.SetLength(sw.BaseStream.Position);
                 }
             }
             catch (Exception ex)
@@ -116,11 +117,12 @@ namespace Brilevan.VSIP.Core
             if (currentPath.Length > 0 && filepath.Length > 0)
             {
                 int i = 0;
-                // Each base segment equal to filePath's segment at position i advances i; any
-                // other segment adds "../". Base C:\a\b and file C:\a\c\x.js give "../c/x.js".
+                // Base segments equal to filePath's segment at position i advance i, up to the first
+                // that differs; from there each adds "../". Base C:\a\b and file C:\a\c\x.js give
+                // "../c/x.js".
                 foreach (string path in currentPath)
                 {
-                    if (path == filepath[i])
+                    if (relativePath == "" && path == filepath[i])
                     {
                         i++;
                     }

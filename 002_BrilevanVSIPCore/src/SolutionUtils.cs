@@ -13,13 +13,13 @@ namespace Brilevan.VSIP.Core
     {
         public static Project GetProject(this DTE2 vsShell, String projectName)
         {
-            // GetVsProject returns null when nothing matches, so a match is expected here.
-            return vsShell.GetVsProject(projectName).Project;
+            // GetVsProject returns null when nothing matches, and so does this.
+            return vsShell.GetVsProject(projectName)?.Project;
         }
 
         public static Project GetProject(this DTE2 vsShell, Regex r)
         {
-            return vsShell.GetVsProject(r).Project;
+            return vsShell.GetVsProject(r)?.Project;
         }
 
         public static VSProject2 GetVsProject(this DTE2 vsShell, String projectName)
@@ -59,8 +59,9 @@ namespace Brilevan.VSIP.Core
                 }
             }
 
-            // ProjectItems is 1-based. Solution folders expose nested projects through SubProject.
-            for (int i = 1; i <= p.ProjectItems.Count; ++i)
+            // ProjectItems is 1-based, and null for an unloaded project. Solution folders expose
+            // nested projects through SubProject.
+            for (int i = 1; p.ProjectItems != null && i <= p.ProjectItems.Count; ++i)
             {
                 if (p.ProjectItems.Item(i) is Project)
                 {

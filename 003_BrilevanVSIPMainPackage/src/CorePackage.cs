@@ -76,6 +76,7 @@ namespace Brilevan.VSIP.MainPackage
         protected override void Initialize()
         {
             Trace.WriteLine(string.Format(CultureInfo.CurrentCulture, "Entering Initialize() of: {0}", this));
+            base.Initialize();
 
             IVsShell shell = GetService(typeof(SVsShell)) as IVsShell;
             if (shell == null)

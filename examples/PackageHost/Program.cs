@@ -50,6 +50,8 @@ namespace PackageHost
 
         private static void Print(ProjectItems items, string indent)
         {
+            if (items == null)
+                return;
             foreach (ProjectItem item in items)
             {
                 var customTool = item.Properties.Item("CustomTool");

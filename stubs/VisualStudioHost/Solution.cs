@@ -1,6 +1,7 @@
 // Part of the stand-in for Visual Studio (see VsHost.cs): the solution, its projects and their
 // items, read from the files on disk. The projects are the *.csproj files below the solution's
-// folder; a project's items are the files and folders under its folder, bin/ and obj/ left out.
+// folder (unloaded where the file is not XML); a project's items are the files and folders under
+// its folder, bin/ and obj/ left out.
 namespace VisualStudioHost
 {
     using System;
@@ -59,6 +60,9 @@ namespace VisualStudioHost
             FullName = fullName;
             Name = Path.GetFileNameWithoutExtension(fullName);
             Directory = Path.GetDirectoryName(fullName);
+            // A project file that does not load leaves the project unloaded: no Object, no ProjectItems.
+            try { XDocument.Load(fullName); }
+            catch (System.Xml.XmlException) { return; }
             Object = new HostVsProject(this, ReadReferences(fullName)).Com;
             Items = new HostItems(this, null);
             Scan(Items, Directory);
@@ -68,7 +72,7 @@ namespace VisualStudioHost
         public string Name { get; private set; }
         public string FullName { get; private set; }
         public object Object { get; private set; }
-        public ProjectItems ProjectItems { get { return Items.Com; } }
+        public ProjectItems ProjectItems { get { return Items == null ? null : Items.Com; } }
 
         /// <summary>The Reference names up to the first comma, and the referenced projects' names.</summary>
         private static List<string> ReadReferences(string projectFile)
@@ -164,9 +168,11 @@ namespace VisualStudioHost
             return List[(int)index - 1].Com;
         }
 
+        /// <summary>Reads the live list by position, as a Visual Studio collection does while it changes.</summary>
         public IEnumerator GetEnumerator()
         {
-            return List.Select(i => i.Com).ToList().GetEnumerator();
+            for (var i = 0; i < List.Count; i++)
+                yield return List[i].Com;
         }
 
         /// <summary>

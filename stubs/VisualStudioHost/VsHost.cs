@@ -93,7 +93,7 @@ namespace VisualStudioHost
 
         private HostItem Find(string path)
         {
-            var item = _solution.HostProjects.Select(p => p.Items.Find(FullPath(path))).FirstOrDefault(i => i != null);
+            var item = _solution.HostProjects.Where(p => p.Items != null).Select(p => p.Items.Find(FullPath(path))).FirstOrDefault(i => i != null);
             if (item == null)
                 throw new FileNotFoundException("No project of the solution holds " + path, path);
             return item;

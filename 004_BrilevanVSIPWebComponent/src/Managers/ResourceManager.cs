@@ -105,7 +105,8 @@ namespace Brilevan.VSIP.WebComponent.Managers {
                     // delete old .cs file 
                     DeleteGeneratedResourceFile(SolutionUtils.GetProjectDirectory(projectItem), Path.GetDirectoryName(newPath) + Path.DirectorySeparatorChar + oldName);
                     GenerateResourceFile(Path.GetDirectoryName(projectItem.ContainingProject.FullName), newPath, true);
-                    foreach (ProjectItem pi in projectItem.ProjectItems) {
+                    // The loop adds and deletes children, so it walks a copy of the list.
+                    foreach (ProjectItem pi in projectItem.ProjectItems.Cast<ProjectItem>().ToList()) {
                         var oldFilePath = pi.get_FileNames(0);
                         // Child files keep their suffix but take the new base name. For example,
                         // "Old.fr.resx" becomes "New.fr.resx" when "Old.resx" is renamed to
@@ -199,10 +200,11 @@ namespace Brilevan.VSIP.WebComponent.Managers {
             // GetGeneratedResourcePath. Deletion finds the class only by that name.
             StringHelper.Add(sb, "    public class {0}{1}", IoUtils.GetFileName(fileInfo), isResourceOfView ? "View" : "");
             StringHelper.Add(sb, "    {");
-            // Each data element's name attribute is written as an identifier unchanged. The
-            // generated getter looks the same key up at run time.
+            // Each data element's name attribute is written as an identifier, with each character
+            // that cannot stand in one, such as a dot or a space, made "_". The generated getter
+            // looks the unchanged key up at run time.
             while (iter.MoveNext()) {
-                StringHelper.Add(sb, "        public static string {0}", iter.Current.GetAttribute("name", ""));
+                StringHelper.Add(sb, "        public static string {0}", Regex.Replace(iter.Current.GetAttribute("name", ""), @"\W", "_"));
                 StringHelper.Add(sb, "        {");
                 StringHelper.Add(sb, "            get");
                 StringHelper.Add(sb, "            {");
@@ -301,7 +303,7 @@ namespace Brilevan.VSIP.WebComponent.Managers {
             while (iter.MoveNext()) {
                 // CurrentPosition starts at 1, so only the last entry gives 0. That entry is
                 // written without a trailing comma.
-                StringHelper.Add(sb, iter.Count - iter.CurrentPosition >= 1 ? "            {0}: \"\"," : "            {0}: \"\"", iter.Current.GetAttribute("name", ""));
+                StringHelper.Add(sb, iter.Count - iter.CurrentPosition >= 1 ? "            \"{0}\": \"\"," : "            \"{0}\": \"\"", iter.Current.GetAttribute("name", ""));
             }
 
             StringHelper.Add(sb, "        };");
@@ -400,6 +402,7 @@ namespace Brilevan.VSIP.WebComponent.Managers {
             // These are relative paths computed from the page, ordered from the root namespace
             // file down to the page's own stub.
             var jsPaths = GetRequiredJsPath(viewPage);
+            var ownStub = jsPaths[jsPaths.Count - 1];
 
             if (viewPage != null) {
                 var content = IoUtils.ReadFileContent(viewPage);
@@ -461,9 +464,10 @@ namespace Brilevan.VSIP.WebComponent.Managers {
 
             var viewPageDir = Path.GetDirectoryName(viewPage);
 
-            // The last entry is the page's own stub, for example "Views.Home.IndexView.js". Only
-            // that file is removed from the project.
-            SolutionUtils.FindItem(proj, IOUtils.GetFullPath(viewPageDir, jsPaths[jsPaths.Count - 1])).Remove();
+            // The last entry was the page's own stub, for example "Views.Home.IndexView.js". Only
+            // that file is removed from the project, and only while no other stub still needs it.
+            if (jsPaths.Contains(ownStub))
+                SolutionUtils.FindItem(proj, IOUtils.GetFullPath(viewPageDir, ownStub)).Remove();
         }
 
         private string GetGeneratedResourcePath(string projectPath, string sourcecodePath) {
@@ -566,7 +570,7 @@ namespace Brilevan.VSIP.WebComponent.Managers {
 
                     if (headOnly != null && headOnly.Success) {
                         var headContentPlaceHodels = Regex.Match(headOnly.Groups[2].Value, @"<[\s\S]*?>[\s\S]*?</[\s\S]*?"
-                                                                                           + @"[\s]*?<asp:ContentPlaceHolder[\s\s]*?ID"
+                                                                                           + @"[\s]*?<asp:ContentPlaceHolder[\s\S]*?ID"
                                                                                            + @"[\s]*=[\s]*\""([\s\S]*?)\""[\s\S]*?/>");
 
                         if (headContentPlaceHodels != null && headContentPlaceHodels.Success) {
