@@ -61,12 +61,13 @@ namespace VisualStudioHost
             Name = Path.GetFileNameWithoutExtension(fullName);
             Directory = Path.GetDirectoryName(fullName);
             // A project file that does not load leaves the project unloaded: no Object, no ProjectItems.
-            try { XDocument.Load(fullName); }
+            XDocument projectFile;
+            try { projectFile = XDocument.Load(fullName); }
             catch (System.Xml.XmlException) { return; }
-            Object = new HostVsProject(this, ReadReferences(fullName)).Com;
+            Object = new HostVsProject(this, ReadReferences(projectFile)).Com;
             Items = new HostItems(this, null);
             Scan(Items, Directory);
-            Nest(fullName);
+            Nest(projectFile);
         }
 
         public string Name { get; private set; }
@@ -75,9 +76,9 @@ namespace VisualStudioHost
         public ProjectItems ProjectItems { get { return Items == null ? null : Items.Com; } }
 
         /// <summary>The Reference names up to the first comma, and the referenced projects' names.</summary>
-        private static List<string> ReadReferences(string projectFile)
+        private static List<string> ReadReferences(XDocument projectFile)
         {
-            var elements = XDocument.Load(projectFile).Descendants().ToList();
+            var elements = projectFile.Descendants().ToList();
             return elements.Where(e => e.Name.LocalName == "Reference")
                 .Select(e => ((string)e.Attribute("Include")).Split(',')[0].Trim())
                 .Concat(elements.Where(e => e.Name.LocalName == "ProjectReference")
@@ -102,9 +103,9 @@ namespace VisualStudioHost
         }
 
         /// <summary>Nests each file that the project file says is DependentUpon another, as Visual Studio shows it.</summary>
-        private void Nest(string projectFile)
+        private void Nest(XDocument projectFile)
         {
-            foreach (var element in XDocument.Load(projectFile).Descendants().Where(e => e.Attribute("DependentUpon") != null))
+            foreach (var element in projectFile.Descendants().Where(e => e.Attribute("DependentUpon") != null))
             {
                 var path = Path.Combine(Directory, ((string)(element.Attribute("Include") ?? element.Attribute("Update"))).Replace('\\', '/'));
                 var parent = Items.Find(Path.Combine(Path.GetDirectoryName(path), (string)element.Attribute("DependentUpon")));
