@@ -192,7 +192,7 @@ namespace Brilevan.VSIP.Core
             // order is used.
             VSProject2 vsProj = VsShell.GetVsProject(p.Name);
 
-            bool higgContainsWebCore = false,
+            bool containsBrilevanWebCore = false,
                     containsSystemWeb = false,
                     containsSystemXML = false,
                     containsSystemXMLLinq = false,
@@ -208,7 +208,7 @@ namespace Brilevan.VSIP.Core
                 }
                 else if (r.Name == BrilevanWebCoreProjNamespace)
                 {
-                    higgContainsWebCore = true;
+                    containsBrilevanWebCore = true;
                 }
                 else if (r.Name == SystemXmlProjNamespace)
                 {
@@ -220,19 +220,17 @@ namespace Brilevan.VSIP.Core
                 }
             }
 
-            return containsBrilevanCore && higgContainsWebCore && containsSystemXML && containsSystemXMLLinq;
+            return containsBrilevanCore && containsBrilevanWebCore && containsSystemXML && containsSystemXMLLinq;
         }
 
         public bool IsViewVsProj(Project p, String globalProjNamespace)
         {
             // True when any reference, whether a project or an assembly, is named exactly
             // globalProjNamespace.
-            var vsList = VsShell.GetVsProject(p.Name)
+            return VsShell.GetVsProject(p.Name)
                 .References
                 .Cast<Reference3>()
                 .Any(r => r.Name == globalProjNamespace);
-
-            return vsList;
         }
 
         #endregion
