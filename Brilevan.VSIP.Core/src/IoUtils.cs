@@ -111,18 +111,18 @@ namespace Brilevan.VSIP.Core
         {
             // currentDirectory is treated as a file path, so its own directory is the base.
             string baseDirectory = Path.GetDirectoryName(currentDirectory);
-            string[] currentPath = baseDirectory.Split(Path.DirectorySeparatorChar);
-            string[] filepath = filePath.Split(Path.DirectorySeparatorChar);
+            string[] baseDirectoryParts = baseDirectory.Split(Path.DirectorySeparatorChar);
+            string[] filePathParts = filePath.Split(Path.DirectorySeparatorChar);
             string relativePath = "";
-            if (currentPath.Length > 0 && filepath.Length > 0)
+            if (baseDirectoryParts.Length > 0 && filePathParts.Length > 0)
             {
                 int i = 0;
                 // Base segments equal to filePath's segment at position i advance i, up to the first
                 // that differs; from there each adds "../". Base C:\a\b and file C:\a\c\x.js give
                 // "../c/x.js".
-                foreach (string path in currentPath)
+                foreach (string path in baseDirectoryParts)
                 {
-                    if (relativePath == "" && path == filepath[i])
+                    if (relativePath == "" && path == filePathParts[i])
                     {
                         i++;
                     }
@@ -131,9 +131,9 @@ namespace Brilevan.VSIP.Core
                         relativePath += "../";
                     }
                 }
-                for (int j = i; j < filepath.Length; j++)
+                for (int j = i; j < filePathParts.Length; j++)
                 {
-                    relativePath = relativePath + filepath[j] + "/";
+                    relativePath = relativePath + filePathParts[j] + "/";
                 }
                 return relativePath.Substring(0, relativePath.Length - 1);
             }

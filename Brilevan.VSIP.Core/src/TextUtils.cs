@@ -7,11 +7,11 @@ namespace Brilevan.VSIP.Core
     {
         public static Match GetFirstUnCommentedMatch(MatchCollection mc, string content)
         {
-            var ucRegex = new Regex(@"\/\/.*$", RegexOptions.Multiline);
-            var lcRegex = new Regex(@"\/\*[\s\S]*?\*\/");
+            var lineCommentRegex = new Regex(@"\/\/.*$", RegexOptions.Multiline);
+            var blockCommentRegex = new Regex(@"\/\*[\s\S]*?\*\/");
 
-            var lineComment = ucRegex.Matches(content);
-            var lineBlockComment = lcRegex.Matches(content);
+            var lineComment = lineCommentRegex.Matches(content);
+            var blockComment = blockCommentRegex.Matches(content);
 
             foreach (Match m in mc)
             {
@@ -21,22 +21,22 @@ namespace Brilevan.VSIP.Core
                 }
 
                 // Check line comment
-                bool flag = lineComment.Cast<Match>().Where(sl => sl.Success)
+                bool isUncommented = lineComment.Cast<Match>().Where(sl => sl.Success)
                     .All(sl => m.Index < sl.Index || m.Index + m.Length > sl.Index + sl.Length);
 
                 // Check block comment
-                if (flag)
+                if (isUncommented)
                 {
                     if (
-                        lineBlockComment.Cast<Match>()
+                        blockComment.Cast<Match>()
                             .Where(ml => ml.Success)
                             .Any(ml => m.Index >= ml.Index && !(m.Index + m.Length > ml.Index + ml.Length)))
                     {
-                        flag = false;
+                        isUncommented = false;
                     }
                 }
 
-                if (flag)
+                if (isUncommented)
                 {
                     return m;
                 }
