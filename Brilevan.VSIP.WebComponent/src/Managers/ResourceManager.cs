@@ -41,7 +41,7 @@ namespace Brilevan.VSIP.WebComponent.Managers {
             Config = config;
             DocEvents = Package.Event.DocumentEvents;
             DocEvents.DocumentOpened += DocEventsDocumentOpened;
-            DocEvents.DocumentSaved += ResourceManager_DocumentSaved;
+            DocEvents.DocumentSaved += DocEventsDocumentSaved;
             Package.ProjectItemsEvents.ItemAdded += ProjectItemsEvents_ItemAdded;
             Package.ProjectItemsEvents.ItemRenamed += ProjectItemsEvents_ItemRenamed;
             Package.ProjectItemsEvents.ItemRemoved += ProjectItemsEvents_ItemRemoved;
@@ -66,7 +66,7 @@ namespace Brilevan.VSIP.WebComponent.Managers {
         /// Only names with a single dot, such as "Index.resx", are regenerated on save. Names like
         /// "Index.fr.resx" are skipped.
         /// </summary>
-        private void ResourceManager_DocumentSaved(Document doc) {
+        private void DocEventsDocumentSaved(Document doc) {
             if (!doc.Name.EndsWith(ResourceFileExtension) || doc.Name.IndexOf('.') != doc.Name.LastIndexOf('.'))
                 return;
             if (Config.ViewProjNamespace == doc.ProjectItem.ContainingProject.Name) {
@@ -218,7 +218,7 @@ namespace Brilevan.VSIP.WebComponent.Managers {
             StringHelper.Add(sb, "            resource.LoadResource();");
             StringHelper.Add(sb, "        }");
             StringHelper.Add(sb);
-            StringHelper.Add(sb, "        private static IDictionary<string, XDocument> resource " + "= new Dictionary<string, XDocument>();");
+            StringHelper.Add(sb, "        private static IDictionary<string, XDocument> resource = new Dictionary<string, XDocument>();");
             StringHelper.Add(sb, "    }");
             StringHelper.Add(sb, "}");
 
@@ -277,7 +277,7 @@ namespace Brilevan.VSIP.WebComponent.Managers {
                 //looping from parent namespace to the current namespace.
 
                 //full path to JS file
-                var jsFileInfo = new System.IO.FileInfo(IOUtils.GetFullPath(projectPath, string.Format("{0}" + Path.DirectorySeparatorChar + "{1}.js", vsDocRootFolder, parentJsFile)));
+                var jsFileInfo = new FileInfo(IOUtils.GetFullPath(projectPath, string.Format("{0}" + Path.DirectorySeparatorChar + "{1}.js", vsDocRootFolder, parentJsFile)));
                 if (!jsFileInfo.Exists) { // for example: namespace {Myroot.folder1.folder2} {Page} -> generate Myroot.js, Myroot.folder1.js, Myroot.folder1.folder2.js
                     sb = new StringBuilder();
 
@@ -336,18 +336,18 @@ namespace Brilevan.VSIP.WebComponent.Managers {
         /// Removes the generated class, then any folder this leaves empty, and then the page
         /// import. Any failure along the way is shown and stops the remaining steps.
         /// </summary>
-        private void DeleteGeneratedResourceFile(string projectPath, string sourcecodePath) {
+        private void DeleteGeneratedResourceFile(string projectPath, string resourcePath) {
             try {
-                var codeFile = GetGeneratedResourcePath(projectPath, sourcecodePath);
+                var codeFile = GetGeneratedResourcePath(projectPath, resourcePath);
                 var project = SolutionUtils.GetProject(Package.VsShell, Config.GlobalProjNamespace);
                 var projItem = SolutionUtils.FindItem(project, codeFile);
                 projItem.Delete();
                 SolutionUtils.DeleteEmptyFolder(project, codeFile);
                 // removing reference (import) from view page.  
-                var logicalPath = IoUtils.GetLogicalPath(projectPath, sourcecodePath);
+                var logicalPath = IoUtils.GetLogicalPath(projectPath, resourcePath);
                 var resourceLocation = logicalPath.Substring(0, logicalPath.LastIndexOf("/"));
                 var resourceNamespace = Config.GlobalProjNamespace + "." + resourceLocation.Substring(2).Replace("/", ".");
-                RemoveReferenceInViewPage(sourcecodePath, resourceNamespace);
+                RemoveReferenceInViewPage(resourcePath, resourceNamespace);
             } catch (Exception ex) {
                 ErrorUtils.ShowError(ex);
             }
@@ -375,11 +375,11 @@ namespace Brilevan.VSIP.WebComponent.Managers {
             if (importMatch != null && !importMatch.Success) {
                 // The match must start at the beginning of the content, so only the leading blocks
                 // count.
-                var phpblock = Regex.Match(content, @"([\r\n ]*(\<%)([\s\S])*?(%\>))+");
+                var leadingBlocks = Regex.Match(content, @"([\r\n ]*(\<%)([\s\S])*?(%\>))+");
                 int startingIndex = 0;
 
-                if (phpblock != null && phpblock.Success) {
-                    startingIndex = phpblock.Index + phpblock.Length;
+                if (leadingBlocks != null && leadingBlocks.Success) {
+                    startingIndex = leadingBlocks.Index + leadingBlocks.Length;
                 }
 
                 content = content.Insert(startingIndex, string.Format("\r\n<%@ Import Namespace=\"{0}\" %>", resourceNamespace));
@@ -424,9 +424,9 @@ namespace Brilevan.VSIP.WebComponent.Managers {
 
                     if (requiredScripts.Count != 0) {
                         // Only the last if (false) block is edited.
-                        var requireSctiptBlock = requiredScripts[requiredScripts.Count - 1];
+                        var requiredScriptBlock = requiredScripts[requiredScripts.Count - 1];
 
-                        var scriptTags = Regex.Matches(requireSctiptBlock.Value, @"([\r\n]{0,2}[\s]*)<script[\s\S]*?src=\""([\s\S]*?)\""[\s\S]*?>[\s\S]*?</script>");
+                        var scriptTags = Regex.Matches(requiredScriptBlock.Value, @"([\r\n]{0,2}[\s]*)<script[\s\S]*?src=\""([\s\S]*?)\""[\s\S]*?>[\s\S]*?</script>");
 
                         List<string> usedScripts = GetUsedScripts(scriptTags, jsPaths, viewPage);
 
@@ -440,7 +440,7 @@ namespace Brilevan.VSIP.WebComponent.Managers {
                                 // markerForRequireScriptBlock holds the total length already
                                 // removed, so that match offsets taken before any removal still
                                 // point at the right place.
-                                content = content.Remove(requireSctiptBlock.Index + scriptTag.Index - markerForRequireScriptBlock, scriptTag.Length);
+                                content = content.Remove(requiredScriptBlock.Index + scriptTag.Index - markerForRequireScriptBlock, scriptTag.Length);
                                 removedScriptCount++;
                                 markerForRequireScriptBlock += scriptTag.Length;
                             } else {
@@ -452,8 +452,8 @@ namespace Brilevan.VSIP.WebComponent.Managers {
 
                         // removing <% if (false) %>, if required script block is empty. 
                         if (removedScriptCount == scriptTags.Count) {
-                            content = content.Remove(requireSctiptBlock.Groups[2].Index,
-                                                     requireSctiptBlock.Length - requireSctiptBlock.Groups[1].Length - markerForRequireScriptBlock);
+                            content = content.Remove(requiredScriptBlock.Groups[2].Index,
+                                                     requiredScriptBlock.Length - requiredScriptBlock.Groups[1].Length - markerForRequireScriptBlock);
                         }
                     }
                     IoUtils.WriteFileContent(viewPage, content);
@@ -470,16 +470,16 @@ namespace Brilevan.VSIP.WebComponent.Managers {
                 SolutionUtils.FindItem(proj, IOUtils.GetFullPath(viewPageDir, ownStub)).Remove();
         }
 
-        private string GetGeneratedResourcePath(string projectPath, string sourcecodePath) {
-            var logicalPath = IoUtils.GetLogicalPath(projectPath, sourcecodePath);
+        private string GetGeneratedResourcePath(string projectPath, string resourcePath) {
+            var logicalPath = IoUtils.GetLogicalPath(projectPath, resourcePath);
             var resourceLocation = logicalPath.Substring(0, logicalPath.LastIndexOf("/"));
 
             var generatedResourceFolder = Path.GetDirectoryName(Package.VsShell.Solution.FullName) + Path.DirectorySeparatorChar + Config.GlobalProjNamespace + Path.DirectorySeparatorChar +
                                           resourceLocation.Substring(2).Replace('/', Path.DirectorySeparatorChar);
 
-            var resxFileName = Path.GetFileName(sourcecodePath);
+            var resxFileName = Path.GetFileName(resourcePath);
             // The "View" suffix is added as GenerateResourceFile adds it: where a page sits beside.
-            return generatedResourceFolder + Path.DirectorySeparatorChar + resxFileName.Substring(0, resxFileName.IndexOf('.')) + (IsResourceOfView(new FileInfo(sourcecodePath)) ? "View" : "") + ".cs";
+            return generatedResourceFolder + Path.DirectorySeparatorChar + resxFileName.Substring(0, resxFileName.IndexOf('.')) + (IsResourceOfView(new FileInfo(resourcePath)) ? "View" : "") + ".cs";
         }
 
         /// <summary>
@@ -539,10 +539,9 @@ namespace Brilevan.VSIP.WebComponent.Managers {
                            where m.scriptPath.StartsWith(resourcePath + Path.DirectorySeparatorChar) && !generatedScript.Contains(m.m.Groups[2].Value)
                            select m).ToList();
 
-            foreach (var t in from script in matched
-                              let t1 = Path.GetFileNameWithoutExtension(script.scriptPath)
-                              select t1) {
-                usedScripts.AddRange(from Match script in allScripts where t.StartsWith(Path.GetFileNameWithoutExtension(script.Groups[2].Value) + ".") select script.Groups[2].Value);
+            foreach (var scriptName in from script in matched
+                                       select Path.GetFileNameWithoutExtension(script.scriptPath)) {
+                usedScripts.AddRange(from Match script in allScripts where scriptName.StartsWith(Path.GetFileNameWithoutExtension(script.Groups[2].Value) + ".") select script.Groups[2].Value);
             }
 
             return usedScripts;
@@ -554,14 +553,14 @@ namespace Brilevan.VSIP.WebComponent.Managers {
         /// or nothing matches.
         /// </summary>
         public string GetHeadContentIdFromMasterPage(string childPageContent) {
-            var pagin = new Regex(@"<%@[\s]+Page[\s\S]+MasterPageFile[\s]*=[\s]*\""([\s\S]*?)\""[\s\S]*?%>");
+            var pageDirective = new Regex(@"<%@[\s]+Page[\s\S]+MasterPageFile[\s]*=[\s]*\""([\s\S]*?)\""[\s\S]*?%>");
 
-            var paginMatch = pagin.Match(childPageContent);
+            var pageDirectiveMatch = pageDirective.Match(childPageContent);
 
-            if (paginMatch != null && paginMatch.Success) {
+            if (pageDirectiveMatch != null && pageDirectiveMatch.Success) {
                 var moduleProjectPath = Path.GetDirectoryName(SolutionUtils.GetProject(Package.VsShell, Config.ViewProjNamespace).FullName);
 
-                var masterPage = IOUtils.GetFullPath(moduleProjectPath, paginMatch.Groups[1].Value);
+                var masterPage = IOUtils.GetFullPath(moduleProjectPath, pageDirectiveMatch.Groups[1].Value);
 
                 if (File.Exists(masterPage)) {
                     var content = IoUtils.ReadFileContent(masterPage);
@@ -569,12 +568,12 @@ namespace Brilevan.VSIP.WebComponent.Managers {
                     var headOnly = Regex.Match(content, @"(<head[\s\S]*?>)([\s\S]*?)(</head>)");
 
                     if (headOnly != null && headOnly.Success) {
-                        var headContentPlaceHodels = Regex.Match(headOnly.Groups[2].Value, @"<[\s\S]*?>[\s\S]*?</[\s\S]*?"
+                        var headContentPlaceHolder = Regex.Match(headOnly.Groups[2].Value, @"<[\s\S]*?>[\s\S]*?</[\s\S]*?"
                                                                                            + @"[\s]*?<asp:ContentPlaceHolder[\s\S]*?ID"
                                                                                            + @"[\s]*=[\s]*\""([\s\S]*?)\""[\s\S]*?/>");
 
-                        if (headContentPlaceHodels != null && headContentPlaceHodels.Success) {
-                            return headContentPlaceHodels.Groups[1].Value;
+                        if (headContentPlaceHolder != null && headContentPlaceHolder.Success) {
+                            return headContentPlaceHolder.Groups[1].Value;
                         }
                     }
                 }
